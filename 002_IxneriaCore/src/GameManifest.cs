@@ -20,7 +20,7 @@ public sealed record GameManifest
     public string Version { get; init; } = "";
     public DateTimeOffset PublishedAt { get; init; }
 
-    public string BaseGameId { get; init; } = "";
+    public string? BaseGameId { get; init; }
     public string InstallSubdirectory { get; init; } = "";
 
     public List<string> Executables { get; init; } = [];

@@ -18,4 +18,11 @@ public static partial class Json
 		try { await File.WriteAllTextAsync(temp, JsonSerializer.Serialize(value, Options), ct); await MoveAsync(temp, path, ct); }
 		finally { if (File.Exists(temp)) File.Delete(temp); }
 	}
+
+	public static Task MoveAsync(string temp, string path, CancellationToken ct = default)
+	{
+		ct.ThrowIfCancellationRequested();
+		File.Move(temp, path, true);
+		return Task.CompletedTask;
+	}
 }

@@ -7,7 +7,8 @@ using System.Collections.Generic;
 namespace Ixneria.Core;
 
 /// <summary>
-/// Strings default to empty and lists to empty, so unset fields are never null.
+/// Strings default to empty and lists to empty, so unset fields are never null; only BaseGameId
+/// stays null for a game that is not an add-on.
 /// </summary>
 public sealed record PublishRequest
 {
@@ -18,7 +19,7 @@ public sealed record PublishRequest
     public string Description { get; init; } = "";
     public string CoverUrl { get; init; } = "";
     public string SourceDirectory { get; init; } = "";
-    public string BaseGameId { get; init; } = "";
+    public string? BaseGameId { get; init; }
     public string InstallSubdirectory { get; init; } = "";
     public List<string> Executables { get; init; } = [];
 }

@@ -400,10 +400,10 @@ public sealed partial class GameStore
                 finally { if (File.Exists(temp)) File.Delete(temp); if (File.Exists(temp + ".br")) File.Delete(temp + ".br"); }
             }
             var manifest = new GameManifest { StorageId = storageId, Id = request.Id, Name = request.Name.Trim(), Description = request.Description, CoverUrl = request.CoverUrl, Access = request.Access, PublishedAt = DateTimeOffset.UtcNow, Version = Guid.NewGuid().ToString("N")[..12], Files = files, BaseGameId = request.BaseGameId };
-            manifest.InstallSubdirectory = request.BaseGameId is null ? "" : request.InstallSubdirectory;
+            manifest = manifest with { InstallSubdirectory = request.BaseGameId is null ? "" : request.InstallSubdirectory };
             // Explicit executables win; otherwise every .exe at any depth is listed, which may be
             // none.
-            manifest.Executables = request.Executables.Count > 0 ? request.Executables : files.Where(f => f.Path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)).Select(f => f.Path).ToList();
+            manifest = manifest with { Executables = request.Executables.Count > 0 ? request.Executables : files.Where(f => f.Path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)).Select(f => f.Path).ToList() };
             SafePath.ValidateManifest(manifest);
             return manifest;
         }
@@ -600,6 +600,73 @@ public sealed partial class GameStore
                 await Task.Delay(50 * (1 << attempt));
             }
         }
+    }
+
+    /// <summary>
+    /// Retries like CleanupDirectoryAsync, but the sixth failure is thrown, since callers restore the
+    /// previous release when a move fails.
+    /// </summary>
+    private static async Task MoveDirectoryAsync(string from, string to, CancellationToken ct)
+    {
+        for (int attempt = 0; ; attempt++)
+        {
+            try
+            {
+                Directory.Move(from, to);
+                return;
+            }
+            catch (Exception error) when (attempt < 5 && error is IOException or UnauthorizedAccessException)
+            {
+                await Task.Delay(50 * (1 << attempt), ct);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Rebuilds the package map from the storage-id folders of every library root that hold
+    /// game.json and release and no install marker. A package whose manifest is missing or names
+    /// another storage id is published again from its release folder, checked against the file
+    /// list in its game.json. A failing folder is recorded as an error and the scan goes on.
+    /// </summary>
+    public async Task<LibraryScanResult> ScanLibrariesAsync(CancellationToken ct)
+    {
+        await libraryLock.WaitAsync(ct);
+        try
+        {
+            packages.Clear();
+            List<string> errors = [];
+            foreach (var root in config.LibraryRoots.Where(Directory.Exists))
+            {
+                foreach (var directory in Directory.EnumerateDirectories(root))
+                {
+                    var storageId = Path.GetFileName(directory);
+                    if (!Guid.TryParseExact(storageId, "N", out _) || !File.Exists(Path.Combine(directory, "game.json")) || !Directory.Exists(Path.Combine(directory, "release")) || File.Exists(Path.Combine(directory, ".sateam-installing"))) continue;
+                    try
+                    {
+                        SafePath.RejectLinks(directory);
+                        var portable = JsonSerializer.Deserialize<PortableGame>(await File.ReadAllTextAsync(Path.Combine(directory, "game.json"), ct), Json.Options) ?? throw new InvalidDataException("Empty game.json.");
+                        if (portable.StorageId != storageId || portable.Game is null) throw new InvalidDataException("game.json does not belong to this folder.");
+                        var game = portable.Game;
+                        SafePath.ValidateManifest(game);
+                        if (packages.ContainsKey(game.Id)) throw new InvalidDataException("Another folder already holds package " + game.Id + ".");
+                        packages[game.Id] = new LibraryPackage(game.Id, storageId, directory);
+                        var path = ManifestPath(game.Id);
+                        var known = File.Exists(path) ? JsonSerializer.Deserialize<GameManifest>(await File.ReadAllTextAsync(path, ct), Json.Options) : null;
+                        if (known?.StorageId == storageId) continue;
+                        var cover = game.CoverUrl.StartsWith("/covers/", StringComparison.Ordinal) || game.CoverUrl.StartsWith("http", StringComparison.Ordinal) ? game.CoverUrl : "";
+                        try
+                        {
+                            var manifest = await PublishSnapshotAsync(new PublishRequest { Id = game.Id, Name = game.Name, Description = game.Description, CoverUrl = cover, Access = game.Access, SourceDirectory = Path.Combine(directory, "release"), Executables = game.Executables, BaseGameId = game.BaseGameId, InstallSubdirectory = game.InstallSubdirectory }, storageId, ct, root, game.Files);
+                            await Json.SaveAsync(path, manifest, ct);
+                        }
+                        catch { packages.TryRemove(game.Id, out _); throw; }
+                    }
+                    catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException) { errors.Add(directory + ": " + error.Message); }
+                }
+            }
+            return scanResult = new LibraryScanResult(packages.Count, errors);
+        }
+        finally { libraryLock.Release(); }
     }
 
     /// <summary>

@@ -90,7 +90,7 @@ public sealed class ServerConfig
         path = Path.GetFullPath(path);
         if (!File.Exists(path))
         {
-            var created = new ServerConfig { GameFolders = ["libraries"] };
+            var created = new ServerConfig { ServerId = Guid.NewGuid().ToString("N"), DataDirectory = "data", GameFolders = ["libraries"] };
             await Json.SaveAsync(path, created);
             Console.WriteLine($"Created configuration: {path}");
             Console.WriteLine("Open the server website to create the first administrator account.");
