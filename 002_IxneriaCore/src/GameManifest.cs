@@ -10,7 +10,7 @@ namespace Ixneria.Core;
 
 public sealed record GameManifest
 {
-    public string StorageId { get; init; } = "";
+    public string? StorageId { get; init; }
     public PackageAccess Access { get; init; } = new();
 
     public string Id { get; init; } = "";
