@@ -94,11 +94,35 @@ public static class OfficialLibrary
     }
 }
 
+/// <summary>
+/// A request to Primary that cannot connect is sent again to Backup with the same path and
+/// query, and for the next minute Primary requests go straight to Backup.
+/// </summary>
 public sealed class OfficialFallbackHandler : DelegatingHandler
 {
+    // Environment.TickCount64 value before which Primary is skipped.
     private long retryPrimaryAfter;
 
     public OfficialFallbackHandler(HttpMessageHandler inner) : base(inner) {}
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    {
+        if (request.RequestUri is not { Host: OfficialLibrary.Primary } uri)
+            return await base.SendAsync(request, ct);
+        if (Environment.TickCount64 >= Interlocked.Read(ref retryPrimaryAfter))
+        {
+            try { return await base.SendAsync(request, ct); }
+            // Only a failed connect falls back; a caller's cancellation or an answer from Primary,
+            // whatever its status, is returned as is.
+            // The 4-second connect timeout surfaces as TaskCanceledException with a TimeoutException.
+            catch (Exception error) when (!ct.IsCancellationRequested && error is HttpRequestException { HttpRequestError: HttpRequestError.ConnectionError or HttpRequestError.NameResolutionError } or TaskCanceledException { InnerException: TimeoutException })
+            {
+                Interlocked.Exchange(ref retryPrimaryAfter, Environment.TickCount64 + 60_000);
+            }
+        }
+        request.RequestUri = new UriBuilder(uri) { Host = OfficialLibrary.Backup }.Uri;
+        return await base.SendAsync(request, ct);
+    }
 }
 
 // Verification uses the public key only.
