@@ -21,7 +21,10 @@ public sealed class ServerHost : IDisposable
             builder.UseSetting("config", Path.Combine(Folder, "config.json"));
             configure?.Invoke(builder);
         });
-        if (kestrel) Factory.UseKestrel(0);
+        if (!kestrel) return;
+        // A real socket on a free loopback port, for clients that build their own HttpClient.
+        File.WriteAllText(Path.Combine(Folder, "config.json"), $$"""{"serverId":"{{Guid.NewGuid():N}}","dataDirectory":"data","gameFolders":["libraries"],"listenUrl":"http://127.0.0.1:0"}""");
+        Factory.UseKestrel();
     }
 
     [ModuleInitializer]
