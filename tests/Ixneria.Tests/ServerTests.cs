@@ -109,6 +109,40 @@ public class ServerTests
     }
 
     [Fact]
+    public async Task BrokenPackageFoldersAreReportedAndTheRestartedScanKeepsGoodGamesAndCovers()
+    {
+        using var host = new ServerHost();
+        var admin = await host.AdminAsync();
+        await host.PublishAsync(admin);
+        var rally = await host.PublishAsync(admin, "Rally");
+        Directory.CreateDirectory(Path.Combine(host.Folder, "data", "covers"));
+        File.WriteAllText(Path.Combine(host.Folder, "data", "covers", "shot.jpg"), "cover bytes");
+        (await admin.PostAsJsonAsync("api/admin/publish", new PublishRequest { Id = rally.Id, Name = rally.Name, CoverUrl = "/covers/shot.jpg" })).EnsureSuccessStatusCode();
+
+        // A half-copied package whose game.json names another storage id, and one with an invalid package id.
+        var copy = Directory.CreateDirectory(Path.Combine(host.Games, Guid.NewGuid().ToString("N"), "release")).Parent!.FullName;
+        File.Copy(Path.Combine(host.Games, rally.StorageId!, "game.json"), Path.Combine(copy, "game.json"));
+        var invalid = Guid.NewGuid().ToString("N");
+        Directory.CreateDirectory(Path.Combine(host.Games, invalid, "release"));
+        await Json.SaveAsync(Path.Combine(host.Games, invalid, "game.json"), new PortableGame(1, invalid, new GameManifest { Id = "Bad Id", Name = "Bad" }));
+        var rescan = await (await admin.PutAsJsonAsync("api/admin/game-folders", new GameFolders([host.Games]))).Content.ReadFromJsonAsync<LibraryScanResult>();
+        Assert.Equal(2, rescan!.Errors.Count);
+        Assert.Equal(2, (await admin.GetFromJsonAsync<List<GameManifest>>("api/games"))!.Count);
+
+        // Rally's manifest and uploaded cover are lost; the restarted server rebuilds both from its package.
+        File.Delete(Path.Combine(host.Folder, "data", "manifests", rally.Id + ".json"));
+        File.Delete(Path.Combine(host.Folder, "data", "covers", "shot.jpg"));
+        using var restarted = host.Factory.WithWebHostBuilder(_ => { });
+        var again = restarted.CreateClient();
+        again.DefaultRequestHeaders.Authorization = admin.DefaultRequestHeaders.Authorization;
+        var games = (await again.GetFromJsonAsync<List<GameManifest>>("api/games"))!;
+        Assert.Equal(["My Game", "Rally"], games.Select(g => g.Name));
+        Assert.Equal("cover bytes", await again.GetStringAsync(games[1].CoverUrl));
+        var status = await again.GetFromJsonAsync<JsonElement>("api/admin/libraries");
+        Assert.Equal(2, status.GetProperty("scan").GetProperty("errors").GetArrayLength());
+    }
+
+    [Fact]
     public async Task MissingSignInNonAdminAndBadInputAreRefused()
     {
         using var host = new ServerHost();

@@ -656,12 +656,20 @@ public sealed partial class GameStore
                         var cover = game.CoverUrl.StartsWith("/covers/", StringComparison.Ordinal) || game.CoverUrl.StartsWith("http", StringComparison.Ordinal) ? game.CoverUrl : "";
                         try
                         {
+                            // The reverse of SavePortableAsync: the package's own cover file goes
+                            // back into the data folder's covers, named after the package id.
+                            if (cover.Length == 0 && game.CoverUrl.Length > 0 && File.Exists(SafePath.Inside(directory, game.CoverUrl)))
+                            {
+                                cover = "/covers/" + game.Id + Path.GetExtension(game.CoverUrl);
+                                Directory.CreateDirectory(SafePath.Inside(config.DataDirectory, "covers"));
+                                File.Copy(SafePath.Inside(directory, game.CoverUrl), SafePath.Inside(config.DataDirectory, cover[1..]), true);
+                            }
                             var manifest = await PublishSnapshotAsync(new PublishRequest { Id = game.Id, Name = game.Name, Description = game.Description, CoverUrl = cover, Access = game.Access, SourceDirectory = Path.Combine(directory, "release"), Executables = game.Executables, BaseGameId = game.BaseGameId, InstallSubdirectory = game.InstallSubdirectory }, storageId, ct, root, game.Files);
                             await Json.SaveAsync(path, manifest, ct);
                         }
                         catch { packages.TryRemove(game.Id, out _); throw; }
                     }
-                    catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException) { errors.Add(directory + ": " + error.Message); }
+                    catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException or InvalidDataException) { errors.Add(directory + ": " + error.Message); }
                 }
             }
             return scanResult = new LibraryScanResult(packages.Count, errors);
