@@ -138,7 +138,7 @@ internal static class GoogleLogin
         var state = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
         var verifier = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
         var challenge = Convert.ToHexStringLower(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
-        Process.Start(new ProcessStartInfo($"https://auth.example/auth/google?port={port}&state={state}&challenge={challenge}") { UseShellExecute = true })?.Dispose();
+        Process.Start(new ProcessStartInfo($"https://{OfficialLibrary.Primary}/auth/google?port={port}&state={state}&challenge={challenge}") { UseShellExecute = true })?.Dispose();
         // Connections that don't carry a valid callback are dropped and the next one awaited; only
         // ct or a failed exchange ends the loop without a result.
         while (true)

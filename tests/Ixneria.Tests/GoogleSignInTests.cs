@@ -40,8 +40,13 @@ public class GoogleSignInTests
                 o.Backchannel = new HttpClient(google);
             });
         }));
-        File.WriteAllText(Path.Combine(host.Folder, "google.json"), """{"web":{"client_id":"client-1","client_secret":"secret-1","redirect_uris":["https://ixneria.example/signin-google"]}}""");
-        var browser = host.Factory.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://ixneria.example/"), AllowAutoRedirect = false });
+        File.WriteAllText(Path.Combine(host.Folder, "google.json"), $$$"""{"web":{"client_id":"client-1","client_secret":"secret-1","redirect_uris":["https://{{{OfficialLibrary.Primary}}}/signin-google"]}}""");
+        // As GoogleLogin: the browser opens the official host, and the exchange goes to the default library URL.
+        var library = host.Factory.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri(OfficialLibrary.DefaultUrl + "/") });
+        var browser = host.Factory.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri($"https://{library.BaseAddress!.Host}/"), AllowAutoRedirect = false });
+        Assert.True((await library.GetFromJsonAsync<System.Text.Json.JsonElement>("api/auth/status")).GetProperty("googleEnabled").GetBoolean());
+        var backup = host.Factory.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri($"https://{OfficialLibrary.Backup}/library/") });
+        Assert.True((await backup.GetFromJsonAsync<ServerInfo>("api/info"))!.IsAnonymous);
         var verifier = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
         var state = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
 
@@ -64,8 +69,8 @@ public class GoogleSignInTests
         Assert.Equal(state, reply["state"]);
 
         var exchange = new PublicPortal.Exchange(reply["code"]!, verifier);
-        var session = await (await browser.PostAsJsonAsync("api/auth/google/exchange", exchange)).Content.ReadFromJsonAsync<LoginResult>();
+        var session = await (await library.PostAsJsonAsync("api/auth/google/exchange", exchange)).Content.ReadFromJsonAsync<LoginResult>();
         Assert.True(session!.IsAdmin);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await browser.PostAsJsonAsync("api/auth/google/exchange", exchange)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await library.PostAsJsonAsync("api/auth/google/exchange", exchange)).StatusCode);
     }
 }

@@ -28,7 +28,7 @@ using Ixneria.Core;
 namespace Ixneria.Server;
 public sealed class PublicPortal(IConfiguration settings, ServerConfig config)
 {
-	public const string Domain = "ixneria.example";
+	public const string Domain = OfficialLibrary.Primary;
 	private const string Origin = $"https://{Domain}";
 	private ServerConfig serverConfig = config;
 	/// <summary>
@@ -184,7 +184,7 @@ public sealed class PublicPortal(IConfiguration settings, ServerConfig config)
 		{
 			var request = ctx.Request;
 			var host = request.Host.Host;
-			var legacy = host.Equals("ixneria-old.example",
+			var legacy = host.Equals(OfficialLibrary.Backup,
 				StringComparison.OrdinalIgnoreCase);
 			if (!legacy && !host.Equals(Domain,
 					StringComparison.OrdinalIgnoreCase))
@@ -195,7 +195,7 @@ public sealed class PublicPortal(IConfiguration settings, ServerConfig config)
 			if (!request.IsHttps)
 			{
 				ctx.Response.Redirect(
-					(legacy ? "https://ixneria-old.example" : Origin) +
+					(legacy ? $"https://{OfficialLibrary.Backup}" : Origin) +
 					request.Path);
 				return;
 			}
