@@ -129,6 +129,14 @@ public class ServerTests
         Assert.Equal(2, rescan!.Errors.Count);
         Assert.Equal(2, (await admin.GetFromJsonAsync<List<GameManifest>>("api/games"))!.Count);
 
+        // A game folder whose import history is unreadable is reported, and the next folder is still listed.
+        var more = Directory.CreateDirectory(Path.Combine(host.Folder, "more", "Puzzle")).Parent!.FullName;
+        (await admin.PutAsJsonAsync("api/admin/game-folders", new GameFolders([host.Games, more]))).EnsureSuccessStatusCode();
+        File.WriteAllText(Path.Combine(host.Games, ".spara-cache", "imports.json"), "not json");
+        var folders = await admin.GetFromJsonAsync<JsonElement>("api/admin/game-folders");
+        Assert.Equal(["Puzzle"], folders.GetProperty("imports").EnumerateArray().Select(i => i.GetProperty("name").GetString()));
+        Assert.Contains(host.Games + ": Invalid import history.", folders.GetProperty("scan").GetProperty("errors").EnumerateArray().Select(e => e.GetString()));
+
         // Rally's manifest and uploaded cover are lost; the restarted server rebuilds both from its package.
         File.Delete(Path.Combine(host.Folder, "data", "manifests", rally.Id + ".json"));
         File.Delete(Path.Combine(host.Folder, "data", "covers", "shot.jpg"));

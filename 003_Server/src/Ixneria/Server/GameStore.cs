@@ -132,7 +132,7 @@ public sealed partial class GameStore
                     catch (Exception error) when (error is IOException or UnauthorizedAccessException) { errors.Add(directory + ": " + error.Message); }
                 }
             }
-            catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException) { errors.Add(root + ": " + error.Message); }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException or InvalidDataException) { errors.Add(root + ": " + error.Message); }
         }
         // Scan pairs the last import count with the combined errors; packages and candidates are
         // sorted for a stable listing.
