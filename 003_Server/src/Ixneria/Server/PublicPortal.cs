@@ -196,7 +196,7 @@ public sealed class PublicPortal(IConfiguration settings, ServerConfig config)
 			{
 				ctx.Response.Redirect(
 					(legacy ? $"https://{OfficialLibrary.Backup}" : Origin) +
-					request.Path);
+					request.Path + request.QueryString);
 				return;
 			}
 			ctx.Response.Headers["Referrer-Policy"] = "no-referrer";
