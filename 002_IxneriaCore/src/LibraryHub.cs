@@ -107,9 +107,9 @@ public sealed class LibraryHub : IDisposable
 		{
 			var profile = Profile(session);
 			master.Servers[master.Servers.IndexOf(profile)] = profile with { Name = name, Url = url, AccessKey = token, Enabled = true };
-			// A new URL invalidates the cached catalog and LAN keys, which belonged to the old
-			// server.
-			if (!SameUrl(session.Settings.ServerUrl, url)) { session.Catalog = new(); session.Settings.LanDiscoveryKey = ""; session.Settings.PeerPublicKey = ""; }
+			// A new URL invalidates the cached catalog, server id and LAN keys, which belonged to
+			// the old server.
+			if (!SameUrl(session.Settings.ServerUrl, url)) { session.Catalog = new(); session.Settings.ActiveServerId = ""; session.Settings.LanDiscoveryKey = ""; session.Settings.PeerPublicKey = ""; }
 			session.Settings.ServerUrl = url;
 			session.Settings.AccessKey = token;
 			// Rebuilt so the client uses the new URL and key; Configure itself does not save.
