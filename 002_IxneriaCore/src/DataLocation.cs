@@ -106,8 +106,12 @@ public sealed class ClientDataStore(string locatorDirectory, string? explicitSet
         var path = explicitSettingsPath is null ? SafePath.Inside(directory, "client.json") : Path.GetFullPath(explicitSettingsPath);
         SafePath.RejectLinks(path);
         // A client.json already in the chosen folder is adopted in place of the current settings,
-        // then overridden by the choices below.
-        var settings = File.Exists(path) ? await LibraryClient.LoadSettingsAsync(path) : current.Settings;
+        // then overridden by the choices below. Otherwise a copy is changed, so a failed step
+        // leaves the caller's settings as they were; JSON leaves out the access keys, so those
+        // and the profiles holding them are carried over.
+        var adopted = File.Exists(path);
+        var settings = adopted ? await LibraryClient.LoadSettingsAsync(path) : JsonSerializer.Deserialize<ClientSettings>(JsonSerializer.Serialize(current.Settings, Json.Options), Json.Options)!;
+        if (!adopted) { settings.AccessKey = current.Settings.AccessKey; settings.Servers = [.. current.Settings.Servers]; }
         settings.DataDirectory = directory;
         // Any language other than "en" is stored as "cs".
         settings.Language = language == "en" ? "en" : "cs";
