@@ -66,18 +66,18 @@ public sealed record LibraryPackage
 public sealed record LibraryScanResult
 {
     public int Imported { get; init; }
-    public System.Collections.Generic.List<string> Errors { get; init; }
+    public List<string> Errors { get; init; }
     /// <summary>
     /// Stores the given list itself, not a copy, so later changes the caller makes to that list
     /// show up in this result.
     /// </summary>
-    public LibraryScanResult(int Imported, System.Collections.Generic.List<string> Errors)
+    public LibraryScanResult(int Imported, List<string> Errors)
     {
         this.Imported = Imported;
         this.Errors = Errors;
     }
 
-    public void Deconstruct(out int Imported, out System.Collections.Generic.List<string> Errors)
+    public void Deconstruct(out int Imported, out List<string> Errors)
     {
         Imported = this.Imported;
         Errors = this.Errors;
@@ -99,11 +99,11 @@ public sealed class ClientSettings
     /// <summary>
     /// Ignored by JSON, so a loaded instance keeps the empty initializer value.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public string AccessKey { get; set; } = "";
     public string Language { get; set; } = "cs";
     public int PeerPort { get; set; } = 5081;
-    public System.Collections.Generic.List<ServerProfile> Servers { get; set; } = new System.Collections.Generic.List<ServerProfile>();
+    public List<ServerProfile> Servers { get; set; } = new List<ServerProfile>();
     public string PreferredRoot { get; set; } = "";
     
     /// <summary>
@@ -111,19 +111,19 @@ public sealed class ClientSettings
     /// a stored value replaces it, but a file without this field gets a different one on every read
     /// until it is saved.
     /// </summary>
-    public string DeviceId { get; set; } = System.Guid.NewGuid().ToString("N");
+    public string DeviceId { get; set; } = Guid.NewGuid().ToString("N");
     /// <summary>
     /// Made from 32 cryptographically random bytes, giving 64 lowercase hex characters. Like
     /// DeviceId, a stored value replaces it on load.
     /// </summary>
-    public string DeviceSecret { get; set; } = System.Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+    public string DeviceSecret { get; set; } = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
     
     public bool AllowRemoteInstalls { get; set; } = true;
     public bool AllowRemoteUpdates { get; set; } = true;
-    public System.Collections.Generic.List<string> CompletedRemoteJobs { get; set; } = new System.Collections.Generic.List<string>();
-    public System.Collections.Generic.List<string> LibraryRoots { get; set; } = new System.Collections.Generic.List<string>();
-    public System.Collections.Generic.List<InstalledGame> Installed { get; set; } = new System.Collections.Generic.List<InstalledGame>();
-    public System.Collections.Generic.List<PendingDownload> Downloads { get; set; } = new System.Collections.Generic.List<PendingDownload>();
+    public List<string> CompletedRemoteJobs { get; set; } = new List<string>();
+    public List<string> LibraryRoots { get; set; } = new List<string>();
+    public List<InstalledGame> Installed { get; set; } = new List<InstalledGame>();
+    public List<PendingDownload> Downloads { get; set; } = new List<PendingDownload>();
 }
 
 public sealed class PendingDownload
@@ -160,7 +160,7 @@ public sealed record ServerProfile
 {
     public string Name { get; init; }
     public string Url { get; init; }
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public string AccessKey { get; init; }
     public string ServerId { get; init; }
     public bool Enabled { get; init; }
@@ -213,7 +213,7 @@ public sealed record ServerPreferences
     public bool AllowRemoteInstalls { get; init; } = true;
     public bool AllowRemoteUpdates { get; init; } = true;
     public bool ConfirmRemoteRequests { get; init; }
-    public System.Collections.Generic.List<string> LibraryRoots { get; init; } = new System.Collections.Generic.List<string>();
+    public List<string> LibraryRoots { get; init; } = new List<string>();
     public string PreferredRoot { get; init; } = "";
     /// <summary>
     /// A with expression copies references, so a copy of an existing record shares its Policy and
