@@ -17,7 +17,7 @@ public static class ClientSessions
     /// </summary>
     public static string? TestDirectory { get; set; }
 
-    /// <summary>Profil + URL'ye göre bağımsız tokens map anahtarı. master | sonrası — '|' URL'de geçemez.</summary>
+    /// <summary>Map key kept apart per profile and URL: "master" or "profile:" plus the id, then '|', which a URL cannot hold.</summary>
     private static string TokenKey(string profile, string url) => profile + "|" + url.TrimEnd('/').ToLowerInvariant();
 
     private static string SessionPath(ClientSettings settings)
