@@ -155,18 +155,18 @@ public static class PeerTicketVerifier
                     HashAlgorithmName.SHA256))
                 return false;
 
-            var grant = System.Text.Json.JsonSerializer
+            var ticket = System.Text.Json.JsonSerializer
                 .Deserialize<PeerTicket>(payload, Json.Options);
 
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
             // The expiry must fall within the next 600 seconds, inclusive. For example, with
             // now=1000, ExpiresAt 1600 passes and 1601 fails.
-            return grant is not null
-                && grant.ServerId == serverId
-                && grant.Hash == hash
-                && grant.ExpiresAt >= now
-                && grant.ExpiresAt <= now + 600;
+            return ticket is not null
+                && ticket.ServerId == serverId
+                && ticket.Hash == hash
+                && ticket.ExpiresAt >= now
+                && ticket.ExpiresAt <= now + 600;
         }
         catch (Exception ex) when (ex is FormatException
             or CryptographicException
