@@ -32,13 +32,13 @@ public sealed class ManagementStore
             // A missing file or a JSON null gives empty state, so the first call works on a fresh
             // data directory.
             var state = File.Exists(StatePath)
-                ? System.Text.Json.JsonSerializer.Deserialize<ManagementState>(await File.ReadAllTextAsync(StatePath, ct), Core.Json.Options) ?? new()
+                ? System.Text.Json.JsonSerializer.Deserialize<ManagementState>(await File.ReadAllTextAsync(StatePath, ct), Json.Options) ?? new()
                 : new ManagementState();
             // If the callback throws, the save below is skipped and the file stays as it was, but
             // the finally block still releases the gate.
             var result = action(state);
             if (save)
-                await Core.Json.SaveAsync(StatePath, state, ct);
+                await Json.SaveAsync(StatePath, state, ct);
             return result;
         }
         finally

@@ -21,14 +21,14 @@ public sealed class PeerSigner : IDisposable
         if (File.Exists(path)) key.ImportFromPem(File.ReadAllText(path));
         else File.WriteAllText(path, key.ExportPkcs8PrivateKeyPem());
         // Hex SHA-256 of the DER public key, so it stays stable for as long as the key file does.
-        DiscoveryKey = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(Convert.FromBase64String(PublicKey)));
+        DiscoveryKey = Convert.ToHexStringLower(SHA256.HashData(Convert.FromBase64String(PublicKey)));
     }
     public PeerGrant Grant(string hash)
     {
         // The ticket expires two minutes after it is issued, stored as Unix seconds.
         var payload = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new PeerTicket(serverId, hash, DateTimeOffset.UtcNow.AddMinutes(2).ToUnixTimeSeconds()), Json.Options);
         // The lock serializes signing on the one shared key instance.
-        lock (key) return new PeerGrant(Convert.ToBase64String(payload) + "." + Convert.ToBase64String(key.SignData(payload, System.Security.Cryptography.HashAlgorithmName.SHA256)));
+        lock (key) return new PeerGrant(Convert.ToBase64String(payload) + "." + Convert.ToBase64String(key.SignData(payload, HashAlgorithmName.SHA256)));
     }
     public void Dispose() => key.Dispose();
 }
