@@ -184,9 +184,9 @@ public sealed class PublicPortal(IConfiguration settings, ServerConfig config)
 		{
 			var request = ctx.Request;
 			var host = request.Host.Host;
-			var legacy = host.Equals(OfficialLibrary.Backup,
+			var backup = host.Equals(OfficialLibrary.Backup,
 				StringComparison.OrdinalIgnoreCase);
-			if (!legacy && !host.Equals(Domain,
+			if (!backup && !host.Equals(Domain,
 					StringComparison.OrdinalIgnoreCase))
 			{
 				ctx.Response.StatusCode = StatusCodes.Status400BadRequest;
@@ -195,13 +195,13 @@ public sealed class PublicPortal(IConfiguration settings, ServerConfig config)
 			if (!request.IsHttps)
 			{
 				ctx.Response.Redirect(
-					(legacy ? $"https://{OfficialLibrary.Backup}" : Origin) +
+					(backup ? $"https://{OfficialLibrary.Backup}" : Origin) +
 					request.Path + request.QueryString);
 				return;
 			}
 			ctx.Response.Headers["Referrer-Policy"] = "no-referrer";
 			ctx.Response.Headers.CacheControl = "no-store";
-			if ((legacy || request.Host.Port is not (null or 443)) &&
+			if ((backup || request.Host.Port is not (null or 443)) &&
 				(request.Path == "/auth/google" ||
 				request.Path == "/signin-google"))
 			{
