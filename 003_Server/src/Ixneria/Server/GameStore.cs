@@ -395,7 +395,7 @@ public sealed partial class GameStore
                         if (new FileInfo(temp + ".br").Length < size) File.Move(temp + ".br", compressed);
                     }
                     var compressedReady = File.Exists(compressed);
-                    files.Add(new GameFile(Path.GetRelativePath(source, file).Replace('\\', '/'), size, hash, compressedReady ? new FileInfo(compressed).Length : size, compressedReady));
+                    files.Add(new GameFile(relativePath, size, hash, compressedReady ? new FileInfo(compressed).Length : size, compressedReady));
                 }
                 finally { if (File.Exists(temp)) File.Delete(temp); if (File.Exists(temp + ".br")) File.Delete(temp + ".br"); }
             }
