@@ -30,7 +30,6 @@ public sealed class PublicPortal(IConfiguration settings, ServerConfig config)
 {
 	public const string Domain = OfficialLibrary.Primary;
 	private const string Origin = $"https://{Domain}";
-	private ServerConfig serverConfig = config;
 	/// <summary>
 	/// Read from the "setupAddress" setting and compared as text with the caller's address string.
 	/// </summary>
@@ -69,7 +68,7 @@ public sealed class PublicPortal(IConfiguration settings, ServerConfig config)
 			return;
 		// A missing file leaves Google sign-in off without error, but a file that is present and
 		// malformed throws here at startup.
-		var file = Path.Combine(Path.GetDirectoryName(serverConfig.ConfigPath)!,
+		var file = Path.Combine(Path.GetDirectoryName(config.ConfigPath)!,
 			"google.json");
 		if (!File.Exists(file))
 			return;
