@@ -155,8 +155,7 @@ internal static class GoogleLogin
                 // Reading stops at the first LF, a full 2048-byte buffer, or a closed stream.
                 while (length < buffer.Length && !buffer.AsSpan(0, length).Contains((byte)10))
                 {
-                    var source = buffer.AsMemory(length);
-                    var count = await stream.ReadAsync(source, read.Token);
+                    var count = await stream.ReadAsync(buffer.AsMemory(length), read.Token);
                     if (count == 0) break;
                     length += count;
                 }
